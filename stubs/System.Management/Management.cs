@@ -123,7 +123,16 @@ namespace System.Management
         {
             GetMethodParameters(methodName);
             uint batteryNo = Convert.ToUInt32(inParameters["uBatteryNo"]);
-            Dictionary<uint, uint[]> batteries = ReadBatteries();
+            Dictionary<uint, uint[]> batteries;
+            try
+            {
+                batteries = ReadBatteries();
+            }
+            catch (FormatException)
+            {
+                // A state the firmware cannot read makes the call fail, as WMI reports a failed method.
+                throw new ManagementException("Generic failure");
+            }
             ManagementBaseObject outParameters = new ManagementBaseObject();
             if (methodName == "GetBatteryHealthControlStatus")
             {

@@ -175,8 +175,7 @@ namespace SydeVan
                 uint BatteryExtenderVaule = 0;
                 //HealthModeInt=1:BatteryExtender,CalibrationModeInt=2:Calibration
                 WMIManagementWMI oSydeVan = new WMIManagementWMI();
-                oSydeVan.GetBatteryHealthControlStatus(batteryno, 1, ref getStatusErrorCode, ref HealthModeInt, ref CalibrationModeInt, ref HealthModeBool, ref CalibrationModeBool);
-                if (getStatusErrorCode > 0)
+                if (!oSydeVan.GetBatteryHealthControlStatus(batteryno, 1, ref getStatusErrorCode, ref HealthModeInt, ref CalibrationModeInt, ref HealthModeBool, ref CalibrationModeBool) || getStatusErrorCode > 0)
                 {
                     return (int)errcode;
                 }

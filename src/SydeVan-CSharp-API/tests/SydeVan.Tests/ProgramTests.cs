@@ -56,6 +56,8 @@ namespace SydeVan.Tests
             Assert.NotEqual(0, SydeVan("2", "1", "1"));
             Assert.NotEqual(0, SydeVan("1", "2", "1"));
             Assert.Equal(0x2, SydeVan("read", "1"));
+            File.WriteAllText(_state, "1 1 x");
+            Assert.Equal(0xff, SydeVan("read", "1"));
         }
     }
 }
