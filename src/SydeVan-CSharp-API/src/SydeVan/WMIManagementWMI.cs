@@ -23,13 +23,12 @@ namespace SydeVan
             wmiiConOpt.Impersonation = ImpersonationLevel.Impersonate;
             wmiiConOpt.EnablePrivileges = true;
             ms.Connect();
-            ObjectQuery wmiiClassQuery = (ObjectQuery)new WqlObjectQuery("select * from " + ClassName);
+            ObjectQuery wmiiClassQuery = new WqlObjectQuery("select * from " + ClassName);
             ManagementObjectSearcher wmiiSearcher = new ManagementObjectSearcher(ms, wmiiClassQuery);
             foreach (ManagementObject findClass in wmiiSearcher.Get())
             {
                 if ((findClass != null) && (findClass["InstanceName"] != null))
                 {
-                    string getInstanceName = findClass["InstanceName"].ToString();
                     retnum = findClass;
                     break;
                 }
@@ -149,7 +148,7 @@ namespace SydeVan
                 }
 
             }
-            catch (ManagementException Brgexe)
+            catch (ManagementException)
             {   
                 return false;
             }
