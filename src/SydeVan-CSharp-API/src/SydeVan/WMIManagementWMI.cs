@@ -98,20 +98,20 @@ namespace SydeVan
                 outBaseObj = classInstance.InvokeMethod("GetBatteryHealthControlStatus", methodParams, methodOptions);
                 
                 int[] outData = new int[2];
-                int j = 0, k = 0;
+                int j = 0;
                 while (j < 2)
                 {
-                    outData[k] = ((byte[])outBaseObj["uReturn"])[j];
-                    j++;k++;
+                    outData[j] = ((byte[])outBaseObj["uReturn"])[j];
+                    j++;
                 }
 
                 uint uFunctionList = Convert.ToUInt32(outBaseObj["uFunctionList"]);
 
                 int[] uFunctionStatus = new int[5];
-                int l = 0,t = 0;
+                int l = 0;
                 while (l < 5)
                 {
-                    uFunctionStatus[t] = ((byte[])outBaseObj["uFunctionStatus"])[l]; l++;t++;
+                    uFunctionStatus[l] = ((byte[])outBaseObj["uFunctionStatus"])[l]; l++;
                 }
 
                 if (outData[0] > 0)
