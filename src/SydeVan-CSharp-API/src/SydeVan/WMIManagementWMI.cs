@@ -17,7 +17,7 @@ namespace SydeVan
         }
         private ManagementObject GetInstance(string ClassName)
         {
-            ManagementObject retnum = new ManagementObject();
+            ManagementObject instance = new ManagementObject();
             ConnectionOptions wmiiConOpt = new ConnectionOptions();
             ManagementScope ms = new ManagementScope(@"\root\wmi", wmiiConOpt);
             wmiiConOpt.Impersonation = ImpersonationLevel.Impersonate;
@@ -29,13 +29,13 @@ namespace SydeVan
             {
                 if ((findClass != null) && (findClass["InstanceName"] != null))
                 {
-                    retnum = findClass;
+                    instance = findClass;
                     break;
                 }
             }
             wmiiSearcher.Dispose();
 
-            return retnum;
+            return instance;
         }
         
         public bool WMISetBatteryHealthControlstatus(uint BatteryIndex, int FunctionMask, bool Status,ref uint errorcode)
@@ -47,9 +47,9 @@ namespace SydeVan
                 InvokeMethodOptions methodOptions = new InvokeMethodOptions();
                 ManagementBaseObject methodParams = null;
 
-                int getStatus;
-                if (Status == true) { getStatus = 1; }
-                else { getStatus = 0; }
+                int functionStatus;
+                if (Status == true) { functionStatus = 1; }
+                else { functionStatus = 0; }
                 
                 uint[] WMIDTemps = new uint[5];
                 for (int i = 0; i < WMIDTemps.Length; i++) { WMIDTemps[i] = 0; }
@@ -57,7 +57,7 @@ namespace SydeVan
                 methodParams = classInstance.GetMethodParameters("SetBatteryHealthControl");
                 methodParams.SetPropertyValue("uBatteryNo", BatteryIndex);
                 methodParams.SetPropertyValue("uFunctionMask", FunctionMask);
-                methodParams.SetPropertyValue("uFunctionStatus", getStatus);
+                methodParams.SetPropertyValue("uFunctionStatus", functionStatus);
                 methodParams.SetPropertyValue("uReservedIn", WMIDTemps);
                 errcode = Convert.ToUInt32(classInstance.InvokeMethod("SetBatteryHealthControl", methodParams, methodOptions)["uReturn"]);
 
